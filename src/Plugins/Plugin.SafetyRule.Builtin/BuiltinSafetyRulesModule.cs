@@ -27,6 +27,9 @@ public sealed class BuiltinSafetyRulesModule : IModule
         services.AddSingleton<VarSafetyRule>();
         services.AddSingletonAlias<ISafetyRule, VarSafetyRule>();
 
+        services.AddSingleton<ConditionGroupSafetyRule>();
+        services.AddSingletonAlias<ISafetyRule, ConditionGroupSafetyRule>();
+
         ((IContainerExtension)containerRegistry).Populate(services);
     }
 

@@ -18,10 +18,16 @@ public abstract class BuiltinSafetyRuleBase : ISafetyRule
     public abstract string RuleId { get; }
     public abstract string DisplayName { get; }
     public abstract SafetyCheckType? CheckType { get; }
+    public virtual string Category => CheckType?.ToString() ?? string.Empty;
 
     public abstract Task StartAsync(CancellationToken ct);
     public abstract Task StopAsync(CancellationToken ct);
     public abstract SafetyCheckResult Evaluate(SafetyContext context, CancellationToken ct);
+
+    public virtual Task<SafetyCheckResult> EvaluateAsync(SafetyContext context, CancellationToken ct)
+        => Task.FromResult(Evaluate(context, ct));
+
+    public virtual IReadOnlyList<SafetyContext> GetMonitoringContexts() => Array.Empty<SafetyContext>();
 
     protected BuiltinSafetyRuleBase(ILogService logger)
     {

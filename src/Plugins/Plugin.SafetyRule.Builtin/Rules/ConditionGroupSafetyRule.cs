@@ -32,6 +32,9 @@ public sealed class ConditionGroupSafetyRule : BuiltinSafetyRuleBase
     /// <inheritdoc/>
     public override string Category => "ConditionGroup";
 
+    /// <inheritdoc/>
+    public override SafetyCheckType? CheckType => SafetyCheckType.ConditionGroup;
+
     private List<ConditionGroupItem> _groups = [];
     private Dictionary<string, ConditionGroupItem> _groupsById = new(StringComparer.OrdinalIgnoreCase);
 
@@ -67,6 +70,9 @@ public sealed class ConditionGroupSafetyRule : BuiltinSafetyRuleBase
         _groupsById.Clear();
         return Task.CompletedTask;
     }
+
+    public override SafetyCheckResult Evaluate(SafetyContext context, CancellationToken ct)
+        => EvaluateAsync(context, ct).GetAwaiter().GetResult();
 
     public override Task<SafetyCheckResult> EvaluateAsync(SafetyContext context, CancellationToken ct)
     {
