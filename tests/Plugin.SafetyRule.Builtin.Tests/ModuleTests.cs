@@ -9,9 +9,9 @@ public sealed class ModuleTests
     [Fact]
     public void RegistersTheFourRulesAsTheirOwnSingletons()
     {
-        var container = TestHost.Load(new MachineFile());
+        var container = ModuleHost.Load(new BuiltinSafetyRulesModule(), new MachineFile());
 
-        var rules = TestHost.Rules(container);
+        var rules = container.ResolveRules();
 
         Assert.Equal(
             new SafetyCheckType?[] { SafetyCheckType.Axis, SafetyCheckType.Io, SafetyCheckType.Var, SafetyCheckType.ConditionGroup },
