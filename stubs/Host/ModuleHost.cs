@@ -11,12 +11,13 @@ namespace SDM.Host;
 public static class ModuleHost
 {
     /// <summary>
-    /// Registers the log and the machine's services, then lets the module register its types and initialize.
+    /// Registers the log (standard error unless one is given) and the machine's services, then lets the
+    /// module register its types and initialize.
     /// </summary>
-    public static ServiceProviderContainer Load(IModule module, MachineFile machine)
+    public static ServiceProviderContainer Load(IModule module, MachineFile machine, ILogService? log = null)
     {
         var container = new ServiceProviderContainer();
-        container.Populate(new JsonMachine(machine).AddTo(new ServiceCollection().AddSingleton<ILogService, ConsoleLogService>()));
+        container.Populate(new JsonMachine(machine).AddTo(new ServiceCollection().AddSingleton<ILogService>(log ?? new ConsoleLogService())));
         module.RegisterTypes(container);
         module.OnInitialized(container);
         return container;
