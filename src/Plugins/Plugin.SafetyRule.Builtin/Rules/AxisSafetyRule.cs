@@ -11,7 +11,7 @@ using SDM.Plugin.SDK.Registration;
 namespace Plugin.SafetyRule.Builtin.Rules;
 
 /// <summary>
-/// Axis 安全规则（完整实现）：检查目标位置与当前位置是否落在配置的安全范围内。
+/// Axis 安全规则：检查目标位置与当前位置是否落在配置的安全范围内。
 /// </summary>
 [Singleton<ISafetyRule>]
 public sealed class AxisSafetyRule : BuiltinSafetyRuleBase
