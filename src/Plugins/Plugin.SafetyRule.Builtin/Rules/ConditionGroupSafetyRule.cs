@@ -136,7 +136,7 @@ public sealed class ConditionGroupSafetyRule : BuiltinSafetyRuleBase
 
         if (loaded == null) return [];
 
-        var calibrated = new List<ConditionGroupItem>();
+        var validGroups = new List<ConditionGroupItem>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var group in loaded)
         {
@@ -156,10 +156,10 @@ public sealed class ConditionGroupSafetyRule : BuiltinSafetyRuleBase
                 continue;
             }
 
-            calibrated.Add(group);
+            validGroups.Add(group);
         }
 
-        return calibrated;
+        return validGroups;
     }
 
     private bool TryValidateGroup(ConditionGroupItem? group, out string reason)
