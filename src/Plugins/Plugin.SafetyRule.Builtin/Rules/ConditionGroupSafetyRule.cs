@@ -4,6 +4,7 @@ using SDM.Core.Models;
 using SDM.Core.Resources;
 using SDM.Core.Rules.Conditions;
 using SDM.Core.Rules.Parsing;
+using SDM.Equipment.Abstractions;
 using SDM.Motion.Abstractions;
 using SDM.Plugin.SDK.Registration;
 using SDM.Variable.Abstractions;
@@ -19,7 +20,7 @@ public sealed class ConditionGroupSafetyRule : BuiltinSafetyRuleBase
     private readonly IHardwareHandleTable _hardware;
     private readonly IVariableService     _variables;
     private readonly IConditionGroupCatalog _groupCatalog;
-    private readonly SDM.Equipment.Abstractions.IEndpointDirectory? _endpoints;
+    private readonly IEndpointDirectory? _endpoints;
 
     protected override string LogTag => "SafetyRule.ConditionGroup";
 
@@ -43,7 +44,7 @@ public sealed class ConditionGroupSafetyRule : BuiltinSafetyRuleBase
         IVariableService variables,
         IConditionGroupCatalog groupCatalog,
         ILogService logger,
-        SDM.Equipment.Abstractions.IEndpointDirectory? endpoints = null)
+        IEndpointDirectory? endpoints = null)
         : base(logger)
     {
         _hardware = hardware;
