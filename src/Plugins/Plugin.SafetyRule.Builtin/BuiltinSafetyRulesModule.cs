@@ -9,7 +9,7 @@ using SDM.Plugin.SDK.Registration;
 namespace Plugin.SafetyRule.Builtin;
 
 /// <summary>
-/// 内建安全规则插件：支持 Axis / IO / Var 三种安全检查。
+/// 内建安全规则插件：支持 Axis / IO / Var / ConditionGroup 四种安全检查。
 /// </summary>
 [AutoRegister]
 public sealed class BuiltinSafetyRulesModule : IModule
