@@ -431,7 +431,7 @@ public sealed class ConditionGroupSafetyRule : BuiltinSafetyRuleBase
             SafetyConditionSource.Io       => EvaluateIoCondition(condition.Io),
             SafetyConditionSource.Axis     => EvaluateAxisCondition(condition.Axis),
             SafetyConditionSource.Variable => EvaluateVariableCondition(condition.Variable),
-            _                              => ConditionEvaluation.NotSatisfied("Unsupported condition source: " + condition.Source.ToString()),
+            _                              => ConditionEvaluation.NotSatisfied("Unsupported condition source: " + condition.Source),
         };
 
     private ConditionEvaluation EvaluateIoCondition(IoConditionCfg? condition)
